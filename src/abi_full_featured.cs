@@ -672,7 +672,8 @@ internal static unsafe partial class Module1 {
 
     /// <summary>
     /// Same key and iv rules as decryption. XorWithIv writes into the caller's input, and aesIv is
-    /// left pointing at the last ciphertext block in output.
+    /// left pointing at the last whole ciphertext block in output. A partial last block is
+    /// zero-padded, chained like the others and written as a whole block of output.
     /// </summary>
     internal static void AES128_CBC_encrypt_buffer(byte* output, byte* input, uint length, byte* key, byte* iv) {
         byte remainders = (byte)(length % 16);
@@ -685,7 +686,7 @@ internal static unsafe partial class Module1 {
         if (iv != null) {
             aesIv = iv;
         }
-        for (uint i = 0; i < length; i += 16) {
+        for (uint i = 0; i < length - remainders; i += 16) {
             XorWithIv(input);
             BlockCopy(output, input);
             aesState = output;
@@ -695,8 +696,9 @@ internal static unsafe partial class Module1 {
             output += 16;
         }
         if (remainders != 0) {
-            BlockCopy(output, input);
+            CopyBytes(output, input, remainders);
             ZeroBytes(output + remainders, 16u - remainders);
+            XorWithIv(output);
             aesState = output;
             Cipher();
         }
@@ -718,7 +720,7 @@ internal static unsafe partial class Module1 {
         if (iv != null) {
             aesIv = iv;
         }
-        for (uint i = 0; i < length; i += 16) {
+        for (uint i = 0; i < length - remainders; i += 16) {
             BlockCopy(output, input);
             aesState = output;
             InvCipher();
@@ -728,7 +730,7 @@ internal static unsafe partial class Module1 {
             output += 16;
         }
         if (remainders != 0) {
-            BlockCopy(output, input);
+            CopyBytes(output, input, remainders);
             ZeroBytes(output + remainders, 16u - remainders);
             aesState = output;
             InvCipher();

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using Xunit;
 
 public unsafe class AesTests {
@@ -51,5 +52,26 @@ public unsafe class AesTests {
         }
         Assert.Equal(CbcCipher, cipher);
         Assert.Equal(CbcPlain, back);
+    }
+
+    [Fact]
+    public void CbcPartialBlockIsZeroPaddedChainedAndStaysInsideWholeBlocks() {
+        // 20 bytes of 48-byte buffers: nothing past the first two blocks may be read into or written.
+        byte[] input = new byte[48], cipher = new byte[48], back = new byte[48];
+        Array.Copy(CbcPlain, input, 20);
+        Array.Fill(input, (byte)0xAA, 20, 28);
+        Array.Fill(cipher, (byte)0xAA, 32, 16);
+        Array.Fill(back, (byte)0xAA, 32, 16);
+        fixed (byte* k = CbcKey, v = CbcIv, i = input, c = cipher, b = back) {
+            Module1.AES128_CBC_encrypt_buffer(c, i, 20, k, v);
+            Module1.AES128_CBC_decrypt_buffer(b, c, 20, k, v);
+        }
+        using Aes aes = Aes.Create();
+        aes.Key = CbcKey;
+        Assert.Equal(aes.EncryptCbc(CbcPlain[..20], CbcIv, PaddingMode.Zeros), cipher[..32]);
+        Assert.Equal(CbcPlain[..16], back[..16]);
+        Assert.All(input[20..], x => Assert.Equal(0xAA, x));
+        Assert.All(cipher[32..], x => Assert.Equal(0xAA, x));
+        Assert.All(back[32..], x => Assert.Equal(0xAA, x));
     }
 }

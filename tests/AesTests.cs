@@ -56,7 +56,8 @@ public unsafe class AesTests {
 
     [Fact]
     public void CbcPartialBlockIsZeroPaddedChainedAndStaysInsideWholeBlocks() {
-        // 20 bytes of 48-byte buffers: nothing past the first two blocks may be read into or written.
+        // 20 bytes of 48-byte buffers: nothing past the 20 input bytes or the first two output blocks
+        // may be written.
         byte[] input = new byte[48], cipher = new byte[48], back = new byte[48];
         Array.Copy(CbcPlain, input, 20);
         Array.Fill(input, (byte)0xAA, 20, 28);

@@ -86,8 +86,7 @@ internal static unsafe partial class Module1 {
     /// </summary>
     internal static sbyte ToHexDigit(byte value) {
         value = (byte)(value & 15);
-        int ch = value < 10 ? value + '0' : value - 10 + 'a';
-        return (sbyte)ch;
+        return (sbyte)(value < 10 ? value + '0' : value - 10 + 'a');
     }
 
     // ---------- SHA-1 ----------
